@@ -166,8 +166,9 @@ namespace PririVio
             }
             catch (Exception ex)
             {
-                // Exceptions are only logged, so the caller sees no error.
+                // The exception is logged, then passed on so the caller sees the failure.
                 outfile.WriteLine(DateTime.Now.ToString() + " " + ex);
+                throw;
             }
             finally
             {

@@ -78,11 +78,11 @@ namespace PririVio.Tests
         }
 
         [Fact]
-        public void MissingInputIsLoggedAndNotThrown()
+        public void MissingInputIsLoggedAndThrown()
         {
             string output = Path.Combine(work, "out", "missing.pdf");
 
-            new SFTPPreprocessor().ProcessFile(Path.Combine(work, "missing.pdf"), output, "{" + Guid + "}");
+            Assert.Throws<FileNotFoundException>(() => new SFTPPreprocessor().ProcessFile(Path.Combine(work, "missing.pdf"), output, "{" + Guid + "}"));
 
             Assert.Contains("FileNotFoundException", File.ReadAllText(Log));
             Assert.False(File.Exists(output));
