@@ -133,8 +133,7 @@ namespace PririVio
                     // A fresh GUID keeps queue names unique even when the same report is processed
                     // twice. An example name is ReportGuid_NewGuid_A12345_report.pdf, with the
                     // practice code segment omitted when none was found.
-                    Guid newEncryptionGuid = System.Guid.NewGuid();
-                    string encryptionGuid = newEncryptionGuid.ToString();
+                    string encryptionGuid = Guid.NewGuid().ToString();
                     if (PathPrefix == "")
                     {
                         PathPrefix = FilePath;
@@ -143,7 +142,7 @@ namespace PririVio
 
 
                     //Copy File to ENCRYPTION QUEUE
-                    string encryptionPath = PathPrefix + @"\ENCRYPTION_QUEUE\" + @reportGuid + "_" + encryptionGuid + "_" + PracticeCode + Path.GetFileName(inputFileName);
+                    string encryptionPath = PathPrefix + @"\ENCRYPTION_QUEUE\" + reportGuid + "_" + encryptionGuid + "_" + PracticeCode + Path.GetFileName(inputFileName);
 
                     outfile.WriteLine(DateTime.Now.ToString() + " Copying file to ENCRYPTION_QUEUE folder (" + encryptionPath + ")...");
                     File.Copy(inputFileName, encryptionPath, true);
