@@ -88,10 +88,10 @@ namespace PririVio
                     PathPrefix = @"\\APOLLOSVR"; // On VES, destination is on the evmeria server.
 
                     //Check the ini file names for the practice code:
-                    string inifile = @"O:\EvmeriaShared\Apollosoft\SQLSuite"; // hardcoding here because the INI file used to have an extra folder many years ago
-                    if (Directory.Exists(inifile))
+                    string iniFolder = @"O:\EvmeriaShared\Apollosoft\SQLSuite"; // hardcoding here because the INI file used to have an extra folder many years ago
+                    if (Directory.Exists(iniFolder))
                     {
-                        string[] PracticeCodeFiles = Directory.GetFiles(inifile);
+                        string[] PracticeCodeFiles = Directory.GetFiles(iniFolder);
                         foreach (string practiceCodeFile in PracticeCodeFiles)
                         {
                             // Loop throug all PracticeCodes in APOLLOSVR
